@@ -1,4 +1,4 @@
-using Microsoft.WindowsAPICodePack.Dialogs;
+using WindowsAPICodePack.Dialogs;
 using Newtonsoft.Json;
 using System;
 using System.Collections.Generic;

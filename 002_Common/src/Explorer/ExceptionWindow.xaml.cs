@@ -22,7 +22,7 @@ namespace Common
             labelDeviceName.Content = deviceName;
             if (!isFromLan)//广域连接 
             {
-                BitmapImage bi3 = new BitmapImage(new Uri("Resources/wan.ico", UriKind.Relative));
+                BitmapImage bi3 = new BitmapImage(new Uri("pack://application:,,,/Common;component/Resources/wan.ico"));
                 Icon = bi3;
                 imageIcon.Source = bi3;
                 if (parentWindow != null)

@@ -350,6 +350,43 @@ namespace Common
         }
 
         /// <summary>
+        /// 加载文件列表
+        /// </summary>
+        private void RetrieveFileList()
+        {
+            JObject cmd = new JObject();
+            cmd.Add("Command", TRANSFER_COMMAND_GET_FILES);
+            if (!SendCMD(normalTcpClient, cmd))
+            {
+                ConnectFailure("加载文件列表失败！");
+                return;
+            }
+            var feedback = ReceiveFeedback(normalTcpClient);
+            if (feedback["Result"]?.ToString() != "Success")
+            {
+                ConnectFailure("加载文件列表失败！" + (feedback.ContainsKey("Message") ? feedback["Message"]?.ToString() : ""));
+                return;
+            }
+            var files = feedback["Files"] as JArray ?? new JArray();
+            Dispatcher.BeginInvoke(new Action(() =>
+            {
+                //列表绑定在界面上，在UI线程中重新填充
+                dataTable.Clear();
+                totalFilesCount = 0;
+                totalFileSizes = 0;
+                foreach (var file in files)
+                {
+                    var fileSize = (long)file["FileSize"];
+                    dataTable.Rows.Add(file["FileName"].ToString(), (DateTime)file["ModifiedTime"], fileSize, Utils.ConvertFileSizeToFriendly(fileSize));
+                    totalFilesCount++;
+                    totalFileSizes += fileSize;
+                }
+                dataTable.AcceptChanges();
+                ShowFileList();
+            }));
+        }
+
+        /// <summary>
         /// 连接失败
         /// </summary>
         /// <param name="message"></param>
