@@ -367,7 +367,7 @@ namespace Common
                 ConnectFailure("加载文件列表失败！" + (feedback.ContainsKey("Message") ? feedback["Message"]?.ToString() : ""));
                 return;
             }
-            var files = feedback["Files"] as JArray ?? new JArray();
+            var files = feedback["Files"];
             Dispatcher.BeginInvoke(new Action(() =>
             {
                 //列表绑定在界面上，在UI线程中重新填充
