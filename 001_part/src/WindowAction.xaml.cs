@@ -35,6 +35,7 @@ namespace ClientInstaller
         private readonly String zgClientFolder;
         private readonly String lanMainFullName;
         private readonly String wanMainFullName;
+        private readonly String vncMarkerFullName;
 
         private Boolean vncInstalled;
         private Boolean lanInstalled;
@@ -81,6 +82,7 @@ namespace ClientInstaller
             this.zgClientFolder = this.zgFolder + @"\Client";
             this.lanMainFullName = this.zgClientFolder + @"\LanControl.exe";
             this.wanMainFullName = this.zgClientFolder + @"\WanControl.exe";
+            this.vncMarkerFullName = this.zgClientFolder + @"\vnc-installed.txt";       // 记录VNC组件由本安装程序安装
 
             var vncFileFullName = this.programFileFolder + @"\RealVNC\VNC Viewer\vncviewer.exe";
             this.vncInstalled = IO.File.Exists(vncFileFullName);
@@ -308,6 +310,7 @@ namespace ClientInstaller
             this.panelDuringInstall.Visibility = Visibility.Visible;
             this.labelDuringInstall.Content = "正在安装……";
             this.progressInstall.Width = 100d;
+            this.progressInstall.Visibility = Visibility.Visible;
             this.installingTimer.Interval = TimeSpan.FromMilliseconds(10d);
             this.installingTimer.Start();
 
@@ -339,9 +342,17 @@ namespace ClientInstaller
                         WindowStyle = ProcessWindowStyle.Hidden
                     });
                     proc.WaitForExit();
+                    var exitCode = proc.ExitCode;
                     proc.Close();
                     proc.Dispose();
+                    if (exitCode != 0 && exitCode != 1641 && exitCode != 3010)            // 1641、3010：安装成功，需要重启
+                    {
+                        throw new Exception("VNC组件安装失败！msiexec退出代码：" + exitCode);
+                    }
+
                     this.vncInstalled = true;
+                    IO.Directory.CreateDirectory(this.zgClientFolder);
+                    IO.File.WriteAllText(this.vncMarkerFullName, $"{DateTime.Now:yyyy-MM-dd HH:mm:ss}");
                 }
 
                 if (!IO.Directory.Exists(this.zgFolder))
@@ -408,7 +419,7 @@ namespace ClientInstaller
                     IO.File.Copy(logoOri, logoDes);
                 }
 
-                #region 目录设为完全控制权限
+                #region 目录设为读取和执行权限
 
                 try
                 {
@@ -416,12 +427,12 @@ namespace ClientInstaller
                     var acl = folder.GetAccessControl(AccessControlSections.All);
                     InheritanceFlags inheritanceFlags = InheritanceFlags.ContainerInherit | InheritanceFlags.ObjectInherit;
                     var everyoneAccessRule = new FileSystemAccessRule("Everyone",
-                        FileSystemRights.FullControl,
+                        FileSystemRights.ReadAndExecute,
                         inheritanceFlags,
                         PropagationFlags.None,
                         AccessControlType.Allow);
                     var usersAccessRule = new FileSystemAccessRule("Users",
-                        FileSystemRights.FullControl,
+                        FileSystemRights.ReadAndExecute,
                         inheritanceFlags,
                         PropagationFlags.None,
                         AccessControlType.Allow);
@@ -489,6 +500,7 @@ namespace ClientInstaller
             this.panelDuringUninstall.Visibility = Visibility.Visible;
             this.labelDuringUninstall.Content = "正在卸载……";
             this.progressUninstall.Width = 100;
+            this.progressUninstall.Visibility = Visibility.Visible;
             this.uninstallingTimer.Interval = TimeSpan.FromMilliseconds(10d);
             this.uninstallingTimer.Start();
 
@@ -507,6 +519,7 @@ namespace ClientInstaller
 
             var label = this.isLanRunning ? "LAN" : "WAN";
             var writer = new IO.StreamWriter("uninstall-log.txt", false);
+            var vncInstalledByInstaller = IO.File.Exists(this.vncMarkerFullName);
             writer.WriteLine($"{DateTime.Now:yyyy-MM-dd HH:mm:ss}" + "：正在卸载" + label + "control……\n");
 
             try
@@ -599,7 +612,7 @@ namespace ClientInstaller
                     IO.Directory.Delete(this.zgFolder, true);
                 }
                 
-                if (!this.lanInstalled && !this.wanInstalled)
+                if (!this.lanInstalled && !this.wanInstalled && vncInstalledByInstaller)
                 {
                     IO.Directory.SetCurrentDirectory(AppDomain.CurrentDomain.BaseDirectory + "Components");
                     var proc = Process.Start(new ProcessStartInfo("msiexec.exe", "/x Component.src /qn")

@@ -17,7 +17,7 @@ namespace Common
                 Properties.Settings.Default.LastLogDay = logDay;
                 Properties.Settings.Default.Save();
             }
-            if (logDay != today)
+            if (logDay != today || File.Exists(logFile) && File.GetLastWriteTime(logFile).Date < DateTime.Today)//上次日志写于此前某月的同一日
             {
                 //记录今天的日期
                 Properties.Settings.Default.LastLogDay = today;

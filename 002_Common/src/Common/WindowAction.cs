@@ -127,8 +127,8 @@ namespace Common
 
                 if (Screen.AllScreens.Length < 2)
                 {
-                    transferWindow.Left = 0d;
-                    transferWindow.Top = 0d;
+                    transferWindow.Left = System.Windows.SystemParameters.WorkArea.Left;
+                    transferWindow.Top = System.Windows.SystemParameters.WorkArea.Top;
                     transferWindow.Width = System.Windows.SystemParameters.WorkArea.Width;
                     transferWindow.Height = System.Windows.SystemParameters.WorkArea.Height;
                 }

@@ -38,7 +38,7 @@ namespace Common
             }
             else
             {
-                Left = (SystemParameters.WorkArea.Width - (int)parentWindow.ActualWidth - Width) / 2;
+                Left = (SystemParameters.WorkArea.Width - (int)(parentWindow?.ActualWidth ?? 0) - Width) / 2;
                 Top = (SystemParameters.WorkArea.Height - Height) / 2;
             }
             if(parentWindow != null) parentWindow.Activate();

@@ -155,11 +155,11 @@ namespace Common
                         return;
                     //判断是否有待处理的传输任务
                     if (isUploading == false && uploadFiles.Count > 0)
-                        StartUpload();
+                        Dispatcher.Invoke(new Action(StartUpload));
                     if (isVerifying == false && verifyFiles.Count > 0)
                         StartVerify();
                     if (isDownloading == false && downloadFiles.Count > 0)
-                        StartDownload();
+                        Dispatcher.Invoke(new Action(StartDownload));
                     //加载数据
                     if (uploadFiles.Count + verifyFiles.Count + downloadFiles.Count == 0)
                         RetrieveFileList();
@@ -241,7 +241,7 @@ namespace Common
                 ButtonRefresh_Click(null, null);
                 e.Handled = true;
             }
-            else if (e.Key == Key.F10 || e.Key == Key.System)
+            else if (e.Key == Key.F10 || e.Key == Key.System && e.SystemKey == Key.F10)
             {
                 if (buttonUpload.IsEnabled)
                 {
@@ -844,12 +844,12 @@ namespace Common
             #region 自动滚动指令
             if (!isAlreadyScrolledByHand)
             {
-                var rowCount = (int)((scrollViewer.ActualHeight - 32) / 40);
+                var rowCount = (int)Dispatcher.Invoke(() => (scrollViewer.ActualHeight - 32) / 40);//控件只能在UI线程中访问
                 if (dataTable.Rows.Count > rowCount)
                 {
-                    var offset = (int)scrollViewer.VerticalOffset;
+                    var offset = (int)Dispatcher.Invoke(() => scrollViewer.VerticalOffset);
                     var dataRowView = dataTable.DefaultView.Cast<DataRowView>().Where(e => e.Row.Field<string>("FileName") == fileName).FirstOrDefault();
-                    int rowIndex = gridList.Items.IndexOf(dataRowView);
+                    int rowIndex = Dispatcher.Invoke(() => gridList.Items.IndexOf(dataRowView));
                     if (rowIndex < offset || rowIndex >= (offset + rowCount))
                     {
                         Dispatcher.BeginInvoke(new Action(() =>
@@ -871,6 +871,7 @@ namespace Common
             if (cancellationUpload.IsCancellationRequested)
             {
                 UploadCancellation(fileName);
+                cancellationUpload = new CancellationTokenSource();//本文件已取消，继续上传下一个文件
                 return;
             }
             //创建新连接
@@ -896,6 +897,7 @@ namespace Common
             cmd.Add("ClientMachineCode", "");//先占同，如果后续升级考虑区分不同用户，这里用登录人明文或者机器码（加密），传递用户名会有一定安全问题
             if (!SendCMD(tcpClient, cmd))
             {
+                tcpClient.Close();
                 dataRow["Description"] = "上传失败！将在下一轮自动重试。";
                 lock (uploadMutex)
                 {
@@ -929,6 +931,7 @@ namespace Common
                     UpdateSummary((long)dataRow["FileSize"]);
                     break;
                 default:
+                    FileStream stream = null;
                     try
                     {
                         //开始传输文件
@@ -938,7 +941,7 @@ namespace Common
                         long totalSize = (long)dataRow["FileSize"] + 1;
                         long hasReadSize = 0;
                         int oldProgressWidth = 0;
-                        var stream = File.Open(sourceFile, FileMode.Open, FileAccess.Read, FileShare.Read);
+                        stream = File.Open(sourceFile, FileMode.Open, FileAccess.Read, FileShare.Read);
                         var netStream = tcpClient.GetStream();
                         byte[] buffer = new byte[BUFFER_SIZE];
                         int realReadLength;
@@ -948,6 +951,7 @@ namespace Common
                             if (cancellationUpload.IsCancellationRequested == true)
                             {
                                 stream.Close();
+                                tcpClient.Close();
                                 RequestCancelUpload(dataRow);
                                 return;
                             }
@@ -976,6 +980,7 @@ namespace Common
                     }
                     catch (Exception ex)
                     {
+                        stream?.Close();
                         Log.Write("上传文件时出错！");
                         Log.WriteError(ex);
                         if (networkAvailable)
@@ -1168,7 +1173,7 @@ namespace Common
                     }
                     return;
                 }
-                if (feedback["Result"].ToString() != "Success")
+                if (feedback["Result"].ToString() == "Exception" && !feedback.ContainsKey("Message"))//未收到校验结果
                 {
                     dataRow["IsPending"] = false;
                     dataRow["Description"] = "无法校验文件！将在下一轮自动重试。";
@@ -1329,12 +1334,12 @@ namespace Common
             #region 自动滚动指令
             if (!isAlreadyScrolledByHand)
             {
-                var rowCount = (int)((scrollViewer.ActualHeight - 32) / 40);
+                var rowCount = (int)Dispatcher.Invoke(() => (scrollViewer.ActualHeight - 32) / 40);//控件只能在UI线程中访问
                 if (dataTable.Rows.Count > rowCount)
                 {
-                    var offset = (int)scrollViewer.VerticalOffset;
+                    var offset = (int)Dispatcher.Invoke(() => scrollViewer.VerticalOffset);
                     var dataRowView = dataTable.DefaultView.Cast<DataRowView>().Where(e => e.Row.Field<string>("FileName") == fileName).FirstOrDefault();
-                    int rowIndex = gridList.Items.IndexOf(dataRowView);
+                    int rowIndex = Dispatcher.Invoke(() => gridList.Items.IndexOf(dataRowView));
                     if (rowIndex < offset || rowIndex >= (offset + rowCount))
                     {
                         Dispatcher.BeginInvoke(new Action(() =>
@@ -1365,6 +1370,7 @@ namespace Common
             if (cancellationDownload.IsCancellationRequested)
             {
                 DownloadCancellation(fileName);
+                cancellationDownload = new CancellationTokenSource();//本文件已取消，继续下载下一个文件
                 return;
             }
             //创建新连接
@@ -1388,6 +1394,7 @@ namespace Common
             cmd.Add("ClientMachineCode", "");//先占同，如果后续升级考虑区分不同用户，这里用登录人明文或者机器码（加密），传递用户名会有一定安全问题
             if (!SendCMD(tcpClient, cmd))
             {
+                tcpClient.Close();
                 dataRow["Description"] = "下载失败！将在下一轮自动重试。";
                 lock (downloadMutex)
                 {
@@ -1420,6 +1427,7 @@ namespace Common
                     dataRow["Description"] = "目标文件已存在且与服务端文件一致，无须下载。";
                     break;
                 default:
+                    FileStream stream = null;
                     try
                     {
                         if (string.IsNullOrEmpty(dataRow["RelatedFileName"].ToString()))
@@ -1450,7 +1458,7 @@ namespace Common
                         }
                         //开始传输文件
                         dataRow["Description"] = "正在下载……";
-                        var stream = File.Open(savedFile, FileMode.Create, FileAccess.ReadWrite, FileShare.None);
+                        stream = File.Open(savedFile, FileMode.Create, FileAccess.ReadWrite, FileShare.None);
                         var fileSize = (long)feedback["FileSize"];
                         if ((long)dataRow["FileSize"] != fileSize)
                         {
@@ -1470,6 +1478,7 @@ namespace Common
                         if (!SendCMD(tcpClient, verify))
                         {
                             stream.Close();
+                            tcpClient.Close();
                             dataRow["Description"] = "下载失败！将在下一轮自动重试。";
                             lock (downloadMutex)
                             {
@@ -1491,6 +1500,7 @@ namespace Common
                             {
                                 stream.Flush();
                                 stream.Close();
+                                tcpClient.Close();
                                 RequestCancelDownload(dataRow, token);
                                 return;
                             }
@@ -1539,6 +1549,7 @@ namespace Common
                     }
                     catch (Exception ex)
                     {
+                        stream?.Close();
                         Log.Write("下载文件时出错！");
                         Log.WriteError(ex);
                         dataRow["Description"] = "下载中断！" + ex.Message + "将在下一轮自动重试。";
@@ -1700,13 +1711,22 @@ namespace Common
             {
                 NetworkStream stream = tcpClient.GetStream();
                 var bytes = new byte[BUFFER_SIZE];
+                var decoder = Encoding.UTF8.GetDecoder();//多字节字符可能被分在两次读取中
+                var chars = new char[Encoding.UTF8.GetMaxCharCount(BUFFER_SIZE)];
                 int readLength;
                 var message = "";
                 while ((readLength = stream.Read(bytes, 0, BUFFER_SIZE)) > 0)
                 {
-                    message += Encoding.UTF8.GetString(bytes, 0, readLength);
+                    message += new string(chars, 0, decoder.GetChars(bytes, 0, readLength, chars, 0));
                     if (readLength < BUFFER_SIZE || message.EndsWith("}]}"))
-                        break;
+                    {
+                        try
+                        {
+                            JToken.Parse(message);//内容完整才结束，一次读取可能只收到部分内容
+                            break;
+                        }
+                        catch (JsonReaderException) { }
+                    }
                 }
                 JObject json = null;
                 try
@@ -1734,17 +1754,18 @@ namespace Common
 
         private void TryRemoveLastConnection()
         {
-            if (normalTcpClient != null)
+            var lastTcpClient = normalTcpClient;//后台任务执行时normalTcpClient可能已是新连接
+            if (lastTcpClient != null)
             {
+                normalTcpClient = null;
                 Task.Run(() =>
                 {
                     try
                     {
                         var cmd = new JObject();//告诉服务端此连接为结束连接
                         cmd.Add("Command", TRANSFER_COMMAND_REMOVE_CONNECTION);
-                        SendCMD(normalTcpClient, cmd);
-                        normalTcpClient.Close();
-                        normalTcpClient = null;
+                        SendCMD(lastTcpClient, cmd);
+                        lastTcpClient.Close();
                     }
                     catch { }
                 });
