@@ -115,14 +115,14 @@ namespace Common
         /// <summary>
         /// 初始化文件传输窗口
         /// </summary>
-        /// <param name="deviceNamme">设备名</param>
+        /// <param name="deviceName">设备名</param>
         /// <param name="serverIP">连接IP</param>
         /// <param name="serverPort">连接端口</param>
         /// <param name="parentWindow">父窗口</param>
         /// <param name="isFromLan">是否来自局域网</param>
-        public void Init(string deviceNamme, string serverIP, int serverPort, Window parentWindow, bool isFromLan = true)
+        public void Init(string deviceName, string serverIP, int serverPort, Window parentWindow, bool isFromLan = true)
         {
-            labelDeviceName.Content = deviceNamme;
+            labelDeviceName.Content = deviceName;
             this.serverIP = serverIP;
             this.serverPort = serverPort;
             gridList.ItemsSource = dataTable.DefaultView;
@@ -491,7 +491,7 @@ namespace Common
             var button = (Button)sender;
             string fileName = button.Tag.ToString();
             string newFileName = "";
-            bool comfirmed = false;
+            bool confirmed = false;
             RenameWindow renameWindow = new RenameWindow();
             renameWindow.RenameFile(this, "文件重命名：", fileName);
             while (renameWindow.DialogResult == true)
@@ -499,7 +499,7 @@ namespace Common
                 newFileName = renameWindow.textNewName.Text;
                 if (dataTable.Rows.Find(newFileName) == null)
                 {
-                    comfirmed = true;
+                    confirmed = true;
                     break;
                 }
                 else
@@ -508,7 +508,7 @@ namespace Common
                     renameWindow.RenameFile(this, $"文件名已存在，请重新重命名：", newFileName);
                 }
             }
-            if (!comfirmed)
+            if (!confirmed)
                 return;
             columnStatus.Visibility = Visibility.Visible;
             //标记为正在重命名
@@ -732,7 +732,7 @@ namespace Common
                         break;
                     case "ReName":
                     default:
-                        bool comfirmed = false;
+                        bool confirmed = false;
                         RenameWindow renameWindow = new RenameWindow();
                         renameWindow.RenameFile(this, "文件重命名：", fileName);
                         while (renameWindow.DialogResult == true)
@@ -741,7 +741,7 @@ namespace Common
                             dataRow = dataTable.Rows.Find(fileName);
                             if (dataRow == null)
                             {
-                                comfirmed = true;
+                                confirmed = true;
                                 break;
                             }
                             else
@@ -750,7 +750,7 @@ namespace Common
                                 renameWindow.RenameFile(this, $"文件名已存在，请重新重命名：", fileName);
                             }
                         }
-                        if (comfirmed)
+                        if (confirmed)
                         {
                             dataRow = dataTable.Rows.Add(fileName);
                             AddUploadFile(fileInfo.FullName, dataRow, fileInfo.LastWriteTime, fileInfo.Length);

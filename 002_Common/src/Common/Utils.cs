@@ -165,18 +165,18 @@ namespace Common
                     regenerateFeatureCode = (cpuInfo != savedCPUInfo || hardDiskInfo != savedHardDiskInfo);
                     if (!regenerateFeatureCode)
                     {
-                        List<string> listMin1, listMax;
+                        List<string> listMin, listMax;
                         if (savedMacInfo.Length > macInfo.Length)
                         {
-                            listMin1 = listMacInfo;
+                            listMin = listMacInfo;
                             listMax = savedMacInfo.Split(';').ToList();
                         }
                         else
                         {
-                            listMin1 = savedMacInfo.Split(';').ToList();
+                            listMin = savedMacInfo.Split(';').ToList();
                             listMax = listMacInfo;
                         }
-                        foreach (string subItem in listMin1)
+                        foreach (string subItem in listMin)
                         {
                             if (!listMax.Contains(subItem))
                             {

@@ -21,11 +21,11 @@ namespace Common
         readonly TransferWindow transferWindow;
         HwndSource hwndSource;
         private bool isNormalWindow = true;
-        double lastWindLeft;
+        double lastWinLeft;
         double lastWinTop;
         double lastWinWidth;
         double lastWinHeight;
-        bool doubleClikedTitle;
+        bool doubleClickedTitle;
 
         public WindowAction(TransferWindow window)
         {
@@ -37,28 +37,28 @@ namespace Common
             window.buttonClose.Click += ButtonClose_Click;
             window.borderLeft.MouseMove += BorderLeft_MouseMove;
             window.borderLeft.MouseLeftButtonDown += BorderLeft_MouseLeftButtonDown;
-            window.borderLeft.MouseLeave += Bordes_MouseLeave;
+            window.borderLeft.MouseLeave += Borders_MouseLeave;
             window.borderRight.MouseMove += BorderRight_MouseMove;
             window.borderRight.MouseLeftButtonDown += BorderRight_MouseLeftButtonDown;
-            window.borderRight.MouseLeave += Bordes_MouseLeave;
+            window.borderRight.MouseLeave += Borders_MouseLeave;
             window.borderTop.MouseMove += BorderTop_MouseMove;
             window.borderTop.MouseLeftButtonDown += BorderTop_MouseLeftButtonDown;
-            window.borderTop.MouseLeave += Bordes_MouseLeave;
+            window.borderTop.MouseLeave += Borders_MouseLeave;
             window.borderBottom.MouseMove += BorderBottom_MouseMove;
             window.borderBottom.MouseLeftButtonDown += BorderBottom_MouseLeftButtonDown;
-            window.borderBottom.MouseLeave += Bordes_MouseLeave;
+            window.borderBottom.MouseLeave += Borders_MouseLeave;
             window.borderTopLeft.MouseMove += BorderTopLeft_MouseMove;
             window.borderTopLeft.MouseLeftButtonDown += BorderTopLeft_MouseLeftButtonDown;
-            window.borderTopLeft.MouseLeave += Bordes_MouseLeave;
+            window.borderTopLeft.MouseLeave += Borders_MouseLeave;
             window.borderBottomRight.MouseMove += BorderBottomRight_MouseMove;
             window.borderBottomRight.MouseLeftButtonDown += BorderBottomRight_MouseLeftButtonDown;
-            window.borderBottomRight.MouseLeave += Bordes_MouseLeave;
+            window.borderBottomRight.MouseLeave += Borders_MouseLeave;
             window.borderTopRight.MouseMove += BorderTopRight_MouseMove;
             window.borderTopRight.MouseLeftButtonDown += BorderTopRight_MouseLeftButtonDown;
-            window.borderTopRight.MouseLeave += Bordes_MouseLeave;
+            window.borderTopRight.MouseLeave += Borders_MouseLeave;
             window.borderBottomLeft.MouseMove += BorderBottomLeft_MouseMove;
             window.borderBottomLeft.MouseLeftButtonDown += BorderBottomLeft_MouseLeftButtonDown;
-            window.borderBottomLeft.MouseLeave += Bordes_MouseLeave;
+            window.borderBottomLeft.MouseLeave += Borders_MouseLeave;
         }
 
         public void SetHwndSource(HwndSource hwndSource)
@@ -69,7 +69,7 @@ namespace Common
 
         private void PanelTitle_MouseMove(object sender, MouseEventArgs e)
         {
-            if (e.LeftButton == MouseButtonState.Pressed && !doubleClikedTitle)
+            if (e.LeftButton == MouseButtonState.Pressed && !doubleClickedTitle)
             {
                 e.Handled = true;
                 try
@@ -79,9 +79,9 @@ namespace Common
                         var mouseX = Mouse.GetPosition(e.Source as FrameworkElement).X;
                         var winRatio = mouseX * lastWinWidth / transferWindow.Width;
 
-                        lastWindLeft = transferWindow.Left + mouseX - winRatio;
+                        lastWinLeft = transferWindow.Left + mouseX - winRatio;
                         lastWinTop = transferWindow.Top;
-                        transferWindow.Left = lastWindLeft;
+                        transferWindow.Left = lastWinLeft;
                         transferWindow.Top = lastWinTop;
                         transferWindow.Width = lastWinWidth;
                         transferWindow.Height = lastWinHeight;
@@ -96,10 +96,10 @@ namespace Common
 
         private void PanelTitle_MouseLeftButtonDown(object sender, MouseButtonEventArgs e)
         {
-            doubleClikedTitle = false;
+            doubleClickedTitle = false;
             if (e.ClickCount == 2)
             {
-                doubleClikedTitle = true;
+                doubleClickedTitle = true;
                 ButtonMax_Click(transferWindow.buttonMax, new RoutedEventArgs());
             }
         }
@@ -120,7 +120,7 @@ namespace Common
             {
                 transferWindow.buttonMax.Tag = "Max";
 
-                lastWindLeft = transferWindow.Left;
+                lastWinLeft = transferWindow.Left;
                 lastWinTop = transferWindow.Top;
                 lastWinWidth = transferWindow.Width;
                 lastWinHeight = transferWindow.Height;
@@ -166,7 +166,7 @@ namespace Common
                 transferWindow.buttonMax.Tag = "Normal";
                 isNormalWindow = true;
 
-                transferWindow.Left = lastWindLeft;
+                transferWindow.Left = lastWinLeft;
                 transferWindow.Top = lastWinTop;
                 transferWindow.Width = lastWinWidth;
                 transferWindow.Height = lastWinHeight;
@@ -296,7 +296,7 @@ namespace Common
             e.Handled = true;
         }
 
-        private void Bordes_MouseLeave(object sender, MouseEventArgs e)
+        private void Borders_MouseLeave(object sender, MouseEventArgs e)
         {
             if (e.LeftButton == MouseButtonState.Released)
             {

@@ -22,9 +22,9 @@ namespace Common
             labelDeviceName.Content = deviceName;
             if (!isFromLan)//广域连接 
             {
-                BitmapImage bi3 = new BitmapImage(new Uri("pack://application:,,,/Common;component/Resources/wan.ico"));
-                Icon = bi3;
-                imageIcon.Source = bi3;
+                BitmapImage wanIcon = new BitmapImage(new Uri("pack://application:,,,/Common;component/Resources/wan.ico"));
+                Icon = wanIcon;
+                imageIcon.Source = wanIcon;
                 if (parentWindow != null)
                 {
                     Owner = parentWindow;
