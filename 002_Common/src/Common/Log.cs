@@ -24,7 +24,7 @@ namespace Common
                 Properties.Settings.Default.Save();
 
                 //对上次记录的日志重命名
-                string newName = AppDomain.CurrentDomain.BaseDirectory + "Lan-Log-" + logDay.ToString() + ".txt"; ;
+                string newName = AppDomain.CurrentDomain.BaseDirectory + "Lan-Log-" + logDay.ToString() + ".txt";
                 if (File.Exists(logFile))
                 {
                     try

@@ -19,7 +19,7 @@ using WindowsAPICodePack.Dialogs;
 namespace Common
 {
     /// <summary>
-    /// FileTransfer.xaml 的交互逻辑
+    /// TransferWindow.xaml 的交互逻辑
     /// </summary>
     public partial class TransferWindow : Window
     {
@@ -670,7 +670,7 @@ namespace Common
             };
             if (dialog.ShowDialog(this) == CommonFileDialogResult.Ok)
             {
-                var fileList = dialog.FileNames.Cast<string>().ToList();
+                var fileList = dialog.FileNames.ToList();
                 PrepareUploadFiles(fileList);
             }
             dialog.Dispose();
@@ -730,7 +730,7 @@ namespace Common
                         }
                         AddUploadFile(fileInfo.FullName, dataRow, fileInfo.LastWriteTime, fileInfo.Length);
                         break;
-                    case "ReName":
+                    case "Rename":
                     default:
                         bool confirmed = false;
                         RenameWindow renameWindow = new RenameWindow();
@@ -1684,7 +1684,7 @@ namespace Common
             try
             {
                 var content = JsonConvert.SerializeObject(parameters);
-                var bytes = Encoding.UTF8.GetBytes(content.ToString());
+                var bytes = Encoding.UTF8.GetBytes(content);
                 tcpClient.GetStream().Write(bytes, 0, bytes.Length);
                 return true;
             }
@@ -1747,8 +1747,7 @@ namespace Common
                 Log.WriteError(ex);
                 if (tcpClient == normalTcpClient)
                     TryConnect(true);//尝试重连
-                var json = new JObject { { "Result", "Exception" } };
-                return json;
+                return new JObject { { "Result", "Exception" } };
             }
         }
 
