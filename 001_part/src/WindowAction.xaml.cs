@@ -209,7 +209,7 @@ namespace ClientInstaller
                 if (this.status == STATUS.SUCCESS)
                 {
                     this.labelDuringInstall.Content = "安装完成";
-                    this.progressInstall.Margin = new Thickness(2, 1, 0, 1.5);
+                    this.progressInstall.Margin = new Thickness(this.minMargin, 1, 0, 1.5);
                     this.progressInstall.Width = 352;
                     this.status = STATUS.FINISHED;
                     this.installingTimer.Interval = TimeSpan.FromMilliseconds(1500d);
@@ -262,7 +262,7 @@ namespace ClientInstaller
                 if (this.status == STATUS.SUCCESS)
                 {
                     this.labelDuringUninstall.Content = "卸载完成";
-                    this.progressUninstall.Margin = new Thickness(2, 1, 0, 1.5);
+                    this.progressUninstall.Margin = new Thickness(this.minMargin, 1, 0, 1.5);
                     this.progressUninstall.Width = 352;
                     this.status = STATUS.FINISHED;
                     this.uninstallingTimer.Interval = TimeSpan.FromMilliseconds(1500d);
@@ -302,7 +302,7 @@ namespace ClientInstaller
         private void StartInstalling()
         {
             this.status = STATUS.RUNNING;
-            this.currentMargin = 2;
+            this.currentMargin = this.minMargin;
             this.direction = 1;
             this.currentSteps = 0;
 
@@ -494,7 +494,7 @@ namespace ClientInstaller
             this.status = STATUS.RUNNING;
             this.direction = 1;
             this.currentSteps = 0;
-            this.currentMargin = 2;
+            this.currentMargin = this.minMargin;
 
             this.panelAction.Visibility = Visibility.Hidden;
             this.panelDuringUninstall.Visibility = Visibility.Visible;
